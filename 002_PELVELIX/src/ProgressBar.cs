@@ -1,0 +1,14 @@
+namespace PELVELIX
+{
+    public delegate void ProgressChangedEvent(object sender, ProgressChangedDetails e);
+
+    /// <summary>
+    /// Unknown is listed first, so it is the default value.
+    /// </summary>
+    public enum ConfigurationVersion
+    {
+        Unknown,
+        V1_3_X,
+        V1_4_X,
+    }
+}

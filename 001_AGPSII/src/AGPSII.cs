@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using FTD2XX_NET;
+using PELVELIX;
 
 namespace AGPSII
 {
@@ -234,7 +235,7 @@ namespace AGPSII
 
                         if (!IsAtPrompt_())
                         {
-                            eConnectionState = ConnectFSM.CONN_GOOD;
+                            eConnectionState = ConnectFSM.CONN_ERROR;
                             eResult = ConnectStatus.CS_BOOTLOADER_NO_PROMPT;
                             Disconnect();
                         }

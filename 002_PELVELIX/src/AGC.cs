@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.IO;
 using System.ComponentModel;
+using BSON;
 
 namespace PELVELIX
 {
@@ -40,6 +41,24 @@ namespace PELVELIX
             this.min = agc.min;
             this.max = agc.max;
         }
+
+        internal void Encode(BSONEncoder e)
+        {
+            e.Write("type", type);
+            e.Write("A", A);
+            e.Write("B", B);
+            e.Write("speed", speed);
+            e.Write("min", min);
+            e.Write("max", max);
+        }
+    }
+
+    /// <summary>
+    /// Values of AGCParameters.type.
+    /// </summary>
+    public static class AGCType
+    {
+        public const int No_AGC = 0;
     }
 
     internal static class AGCParameterExtensions

@@ -118,7 +118,7 @@ namespace PELVELIX
         /// </summary>
         private static void _convertToRaw(string src, string dest)
         {
-            var proc = Process.Start(new ProcessStartInfo("sox\\sox.exe", _quoteArg(src) + " -c 1 -e signed-integer -b 8 -r 8000 -t raw " + _quoteArg(dest)) { RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true});
+            var proc = Process.Start(new ProcessStartInfo(Path.Combine("sox", "sox.exe"), _quoteArg(src) + " -c 1 -e signed-integer -b 8 -r 8000 -t raw " + _quoteArg(dest)) { RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true});
             proc.WaitForExit();
             // Standard error is read only after exit and only on failure.
             if (proc.ExitCode != 0)
@@ -135,7 +135,7 @@ namespace PELVELIX
         private static void _convertToWav(string src, string dest)
         {
             string args = "-c 1 -e signed-integer -b 8 -r 8000 -t raw " + _quoteArg(src) + " -c 1 -e unsigned-integer -b 8 -r 8000 " + _quoteArg(dest);
-            var proc = Process.Start(new ProcessStartInfo("sox\\sox.exe", args) { RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true });
+            var proc = Process.Start(new ProcessStartInfo(Path.Combine("sox", "sox.exe"), args) { RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true });
             proc.WaitForExit();
             if (proc.ExitCode != 0)
             {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.IO;
 using System.ComponentModel;
+using BSON;
 
 namespace PELVELIX
 {
@@ -54,9 +55,46 @@ namespace PELVELIX
             Version = ConfigurationVersion.V1_3_X;
             ConfigLoaded = ADVISOR_CONFIGLOADED_1_3_X;
         }
+
+        /// <summary>
+        /// Writes one BSON document with each field under its own name and each plan as a
+        /// sub-document; Location and Intersection go in only when include_location is set.
+        /// </summary>
+        public void Encode(Stream s, bool include_location)
+        {
+            var e = new BSONEncoder(s);
+            e.Write("ConfigLoaded", unchecked((int)ConfigLoaded));
+            e.Write("NightModeEnabled", NightModeEnabled);
+            if (include_location)
+            {
+                e.Write("Location", Location);
+                e.Write("Intersection", Intersection);
+            }
+            e.Write("OrderNumber", OrderNumber);
+            e.Write("NightModeStart", NightModeStart);
+            e.Write("NightModeEnd", NightModeEnd);
+            e.Write("LongCallTime", LongCallTime);
+            e.Write("ShortCallTime", ShortCallTime);
+            for (int i = 0; i < Plans.Length; i++)
+                e.WriteDocument("Plan" + i, Plans[i].Encode);
+            e.Finish();
+        }
     }
     public static class ConfigurationExtensions
     {
+        /// <summary>
+        /// Builds a finished sub-document with fill and adds it under name.
+        /// </summary>
+        internal static void WriteDocument(this BSONEncoder e, string name, Action<BSONEncoder> fill)
+        {
+            var subdoc = new MemoryStream();
+            var se = new BSONEncoder(subdoc);
+            fill(se);
+            se.Finish();
+            subdoc.Seek(0, SeekOrigin.Begin);
+            e.WriteDocument(name, subdoc);
+        }
+
         /// <summary>
         /// Field order and fixed string widths define the device layout and must match
         /// ReadConfiguration.

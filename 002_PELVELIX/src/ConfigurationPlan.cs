@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.IO;
 using System.ComponentModel;
+using BSON;
 
 namespace PELVELIX
 {
@@ -74,6 +75,24 @@ namespace PELVELIX
 
         public ConfigurationPlan()
         {
+        }
+
+        internal void Encode(BSONEncoder e)
+        {
+            e.Write("Flags", Flags);
+            e.Write("LongPressTime", LongPressTime);
+            e.Write("VibPulseTime", VibPulseTime);
+            e.Write("LocatorPeriod", LocatorPeriod);
+            e.Write("WalkTimeout", WalkTimeout);
+            e.Write("VIBIntensity", VIBIntensity);
+            e.Write("ClearanceOption", ClearanceOption);
+            e.Write("SyncCallType", SyncCallType);
+            e.Write("Mode", Mode);
+            e.Write("RepeatedAckPeriod", RepeatedAckPeriod);
+            e.Write("WalkDelay", WalkDelay);
+            e.Write("WalkAudioDelay", WalkAudioDelay);
+            e.WriteDocument("agc", agc.Encode);
+            e.WriteDocument("lagc", lagc.Encode);
         }
 
         /// <summary>

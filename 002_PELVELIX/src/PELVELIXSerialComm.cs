@@ -10,22 +10,6 @@ namespace PELVELIX
 	/* This is a serial interface class for PELVELIX
 	 * It can run commands that put the PELVELIX in a special state to do something
 	 */
-	public delegate void ProgressChangedEvent(Object Sender, ProgressChangedDetails details );
-	public class ProgressChangedDetails : EventArgs
-	{
-		internal ProgressChangedDetails( string title, int percent)
-		{
-			_title = title;
-			_percent = percent;
-		}
-
-		private string _title;
-		public string Title { get { return _title; } }
-
-		private int _percent;
-		public int Percent { get { return _percent; } }
-	}
-	
 	/// <summary>
 	/// Wraps the FTDI D2XX handle for the loader's line-based command protocol at 115200 8N1.
 	/// </summary>

@@ -1,7 +1,5 @@
 namespace PELVELIX
 {
-    public delegate void ProgressChangedEvent(object sender, ProgressChangedDetails e);
-
     /// <summary>
     /// Unknown is listed first, so it is the default value.
     /// </summary>

@@ -9,10 +9,10 @@ namespace AGPSIIProgram
 {
     public class Program
     {
-        private String STLINK_PROGRAM = "Resources\\STLinkMin\\ST-LINK_CLI.exe";
-        private String MSP_PROGRAM = "Resources\\MSPMin\\MSP430Flasher.exe";
-        private String FTDI_PROGRAM = "Resources\\FTPROGMin\\FT_Prog-CmdLine.exe";
-        private String XBEE_PROGRAM = "Resources\\XCTU-NG\\XCTUcmd.exe";
+        private String STLINK_PROGRAM = System.IO.Path.Combine("Resources", "STLinkMin", "ST-LINK_CLI.exe");
+        private String MSP_PROGRAM = System.IO.Path.Combine("Resources", "MSPMin", "MSP430Flasher.exe");
+        private String FTDI_PROGRAM = System.IO.Path.Combine("Resources", "FTPROGMin", "FT_Prog-CmdLine.exe");
+        private String XBEE_PROGRAM = System.IO.Path.Combine("Resources", "XCTU-NG", "XCTUcmd.exe");
 
         public Program() { }
 

@@ -133,7 +133,7 @@ namespace AGPSII
                         break;
 
                     case ConnectFSM.CONN_GET_SPEED:
-                        sp_.ReadExisting();
+                        sp_.DiscardInBuffer();
                         WriteLineAndVerify_("cat usbcom.txt");
                         line = sp_.ReadLine();
                         if (!Int32.TryParse(line, out baud_rate))
@@ -338,12 +338,18 @@ namespace AGPSII
             WriteLineAndVerify_("cat logperm.bin");
 
             // True if either logperm.bin or radiocom.txt exists; only the first reply line is
-            // checked.
-            if (sp_.ReadLine().StartsWith("File not found"))
+            // checked, and the rest of the reply is read as every other command does.
+            bool missing = sp_.ReadLine().StartsWith("File not found");
+            SkipLine_();
+            IsAtPrompt_();
+            if (missing)
             {
                 WriteLineAndVerify_("cat radiocom.txt");
 
-                if(sp_.ReadLine().StartsWith("File not found"))
+                missing = sp_.ReadLine().StartsWith("File not found");
+                SkipLine_();
+                IsAtPrompt_();
+                if(missing)
                 {
                     bResult = false;
                 }
@@ -361,7 +367,10 @@ namespace AGPSII
 
             WriteLineAndVerify_("cat audio.xml");
 
-            if (sp_.ReadLine().StartsWith("File not found"))
+            bool missing = sp_.ReadLine().StartsWith("File not found");
+            SkipLine_();
+            IsAtPrompt_();
+            if (missing)
             {
                 bResult = false;
             }
@@ -1241,8 +1250,9 @@ namespace AGPSII
         public bool IsAtPrompt_()
         {
             // ReadExisting consumes everything buffered, so this call also drains leftover output.
-            // It is true only when the buffered text is exactly prompt_str.
-            return sp_.ReadExisting() == prompt_str;
+            // It is true only when the buffered text is exactly prompt_str. Under Mono,
+            // ReadExisting on an empty buffer waits out the read timeout, hence BytesToRead first.
+            return sp_.BytesToRead > 0 && sp_.ReadExisting() == prompt_str;
         }
 
         /// <summary>

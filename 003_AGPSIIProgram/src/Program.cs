@@ -536,7 +536,8 @@ namespace AGPSIIProgram
                         _xbee_comm.Write("+++");
                         System.Threading.Thread.Sleep(1000);
 
-                        rx += _xbee_comm.ReadExisting();
+                        if (_xbee_comm.BytesToRead > 0)
+                            rx += _xbee_comm.ReadExisting();
 
                         if (rx.Contains("OK"))
                         {

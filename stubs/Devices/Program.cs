@@ -26,6 +26,9 @@ namespace Devices
                 case "agpsii":
                     unit = new AGPSIIUnit(options);
                     break;
+                case "pelvelix":
+                    unit = new PELVELIXUnit(options);
+                    break;
                 default:
                     Console.Error.WriteLine("unknown unit: " + args[0]);
                     return 2;

@@ -29,6 +29,9 @@ namespace Devices
                 case "pelvelix":
                     unit = new PELVELIXUnit(options);
                     break;
+                case "xbee":
+                    unit = new XBeeModule();
+                    break;
                 default:
                     Console.Error.WriteLine("unknown unit: " + args[0]);
                     return 2;

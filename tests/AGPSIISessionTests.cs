@@ -20,9 +20,10 @@ public class AGPSIISessionTests
         using (var s = new AGPSIISession())
         {
             Assert.True(s.Host.ConnectionCheck());
+            var t = new DateTime(2031, 3, 9, 14, 5, 0);
+            s.Host.SetTime(t);
             s.Host.KeepAlive();
-            Thread.Sleep(200);
-            Assert.Equal("\n# > ", s.Host.sp_.ReadExisting());
+            Assert.InRange((s.Host.GetTime() - t).TotalSeconds, 0, 3);
 
             s.Host.Reboot();
             Assert.Equal("reboot", s.Host.sp_.ReadLine());
@@ -57,14 +58,15 @@ public class AGPSIISessionTests
             Assert.True(s.Unit.Files.ContainsKey("good.opus"));
             var e = Assert.Throws<Exception>(() => s.Host.PutFile("bad.opus", Text("RIFF")));
             Assert.Equal("failed: not an Ogg Opus stream", e.Message);
-            s.Host.IsAtPrompt_();
+            Assert.Equal("62", s.Host.ReadMic());
 
             s.Host.DeleteFile("data.bin");
             Assert.False(s.Unit.Files.ContainsKey("data.bin"));
+            Assert.Throws<FileNotFoundException>(() => s.Host.GetFile("data.bin", new MemoryStream()));
+            Assert.Equal("62", s.Host.ReadMic());
             Assert.True(s.Host.TestMemory());
             s.Host.MemFormat();
             Assert.Empty(s.Unit.Files);
-            Assert.Throws<FileNotFoundException>(() => s.Host.GetFile("data.bin", new MemoryStream()));
         }
     }
 

@@ -404,8 +404,8 @@ namespace AGPSII
         {
             if (!is_connected) throw new InvalidOperationException();
 
-            // Sends the same Ctrl-C byte as ConnectionCheck but reads nothing back.
-            sp_.Write(new byte[] { 0x03 }, 0, 1);
+            // Sends the same Ctrl-C byte as ConnectionCheck and reads the unit's answer the same way.
+            ConnectionCheck();
         }
 
         public void Disconnect()
@@ -509,11 +509,15 @@ namespace AGPSII
                     result = sp_.ReadLine();
                     if (result.StartsWith("failed"))
                     {
+                        SkipLine_();
+                        IsAtPrompt_();
                         throw new Exception(result);
                     }
                 }
                 else
                 {
+                    SkipLine_();
+                    IsAtPrompt_();
                     throw new Exception(result);
                 }
 
@@ -566,6 +570,8 @@ namespace AGPSII
                 // The device signals a missing file with a line starting "File".
                 if (line.StartsWith("File"))
                 {
+                    SkipLine_();
+                    IsAtPrompt_();
                     throw new FileNotFoundException("Filename: " + file_name);
                 }
                 if (line == eot_str)

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
+using System.Threading;
 using AGPSII;
 using Xunit;
 
@@ -17,6 +19,11 @@ public class AGPSIIConnectTests
             Assert.Equal("V2.10.5.RC3", s.Host.ApplicationInfo);
             Assert.Equal(new[] { 2, 10, 5, 3 }, new[] { s.Host.MajorVersion, s.Host.MinorVersion, s.Host.BuildVersion, s.Host.RCVersion });
             Assert.False(s.Host.is_POAS);
+
+            s.Host.SetUSBSpeed(57600);
+            s.Host.DisconnectNoReboot();
+            Assert.Equal(ConnectStatus.CS_OK, s.Host.Connect(s.Link.Host));
+            Assert.Equal(57600, s.Host.sp_.BaudRate);
         }
         using (var s = new AGPSIISession(true, "--app-version", "V3.1.4"))
             Assert.Equal(new[] { 3, 1, 4, 0 }, new[] { s.Host.MajorVersion, s.Host.MinorVersion, s.Host.BuildVersion, s.Host.RCVersion });
@@ -43,6 +50,47 @@ public class AGPSIIConnectTests
             Assert.Equal(ConnectStatus.CS_MAIN_NO_RESPONSE, host.Connect(link.Host));
             Assert.False(host.is_connected);
         }
+    }
+
+    /// <summary>
+    /// A unit that answers the link check and "cat", then after "reboot" sends its banner and
+    /// answers the space with reply; with reply null it sends nothing after "reboot".
+    /// </summary>
+    static ConnectStatus ConnectToBootloader(string reply)
+    {
+        using (var link = new Link())
+        using (var unit = new SerialPort(link.Dev))
+        {
+            unit.Open();
+            new Thread(() =>
+            {
+                try
+                {
+                    unit.ReadChar();
+                    unit.Write("\n# > ");
+                    unit.Write(unit.ReadLine() + "\nFile not found\n\n# > ");
+                    unit.Write(unit.ReadLine() + "\n");
+                    if (reply == null) return;
+                    Thread.Sleep(500);
+                    unit.Write("Quatelor Bootloader V1.4.0\n");
+                    unit.ReadChar();
+                    unit.Write(reply);
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            var host = new AGPSII.AGPSII();
+            var result = host.Connect(link.Host);
+            Assert.False(host.is_connected);
+            return result;
+        }
+    }
+
+    [Fact]
+    public void BootloaderThatStopsAnswering()
+    {
+        Assert.Equal(ConnectStatus.CS_BOOTLOADER_NO_RESPONSE, ConnectToBootloader(null));
+        Assert.Equal(ConnectStatus.CS_BOOTLOADER_NO_PROMPT, ConnectToBootloader("\n\n"));
+        Assert.Equal(ConnectStatus.CS_BOOTLOADER_NO_PROMPT, ConnectToBootloader("\nEnter Password\n"));
     }
 
     [Fact]

@@ -39,6 +39,13 @@ public class AGPSIISessionTests
             Thread.Sleep(200);
             Assert.Equal(new[] { "reboot" }, s.Unit.Commands.Skip(commands));
         }
+        using (var s = new AGPSIISession())
+        {
+            s.Unit.Dispose();
+            s.Host.sp_.ReadTimeout = 300;
+            Assert.Throws<TimeoutException>(() => s.Host.GetTime());
+            Assert.False(s.Host.is_connected);
+        }
     }
 
     [Fact]

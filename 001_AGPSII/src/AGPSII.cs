@@ -80,8 +80,8 @@ namespace AGPSII
 
             var eConnectionState = ConnectFSM.CONN_INIT;
 
-            // The speed the port is reopened at after "reboot", whenever it differs from the speed
-            // passed in.
+            // The speed taken when usbcom.txt holds no number. The port is reopened at the unit's
+            // speed after "reboot", whenever it differs from the speed passed in.
             int iNewSpeed = 115200;
             int baud_old = baud_rate;
 
@@ -95,8 +95,8 @@ namespace AGPSII
             }
 
             sp_ = new SerialPort(com_port_name, baud_old, Parity.None, 8, StopBits.One);
-            // Any ReadLine waiting longer than 6 s throws TimeoutException. Outside
-            // WriteLineAndVerify_, that exception reaches the caller.
+            // Any ReadLine waiting longer than 6 s throws TimeoutException, which reaches the
+            // caller; WriteLineAndVerify_ disconnects first.
             sp_.ReadTimeout = 6000;
             // With XOn/XOff flow control the bytes 0x11 and 0x13 steer the flow. File data
             // therefore goes over only as encoded text lines.
@@ -105,6 +105,9 @@ namespace AGPSII
             sp_.Open();
 
             string line = "";
+            // Time since "reboot": the bootloader's banner and prompt are waited for up to the read
+            // timeout.
+            var waited = new Stopwatch();
 
             bool bComplete = true;
             while (bComplete)
@@ -140,7 +143,6 @@ namespace AGPSII
                         {
                             baud_rate = iNewSpeed;
                         }
-                        baud_rate = iNewSpeed;
                         SkipLine_();
                         IsAtPrompt_();
 
@@ -149,6 +151,7 @@ namespace AGPSII
 
                     case ConnectFSM.CONN_ENTER_BOOTLOADER:
                         WriteLineAndVerify_("reboot");
+                        waited.Start();
 
                         // After the reboot the link is reopened at the new speed. At an unchanged
                         // speed, one pending line is dropped instead.
@@ -204,14 +207,19 @@ namespace AGPSII
                         else
                         {
                             // With nothing received, the state stays GET_VERSION and the loop
-                            // polls again every 50 ms.
+                            // polls again every 50 ms, until the read timeout has passed.
                             eResult = ConnectStatus.CS_BOOTLOADER_NO_RESPONSE;
+                            if (waited.ElapsedMilliseconds > sp_.ReadTimeout)
+                            {
+                                eConnectionState = ConnectFSM.CONN_ERROR;
+                                Disconnect();
+                            }
                         }
                         break;
 
                     case ConnectFSM.CONN_ENTER_PASSWORD:
                         // If no prompt has arrived, the state stays ENTER_PASSWORD and the check
-                        // is repeated.
+                        // is repeated, until the read timeout has passed.
                         if (IsAtPrompt_())
                         {
                             WriteLineAndVerify_(password);
@@ -227,6 +235,12 @@ namespace AGPSII
                                 eResult = ConnectStatus.CS_BOOTLOADER_PASSWORD_FAIL;
                                 DisconnectNoReboot();
                             }
+                        }
+                        else if (waited.ElapsedMilliseconds > sp_.ReadTimeout)
+                        {
+                            eConnectionState = ConnectFSM.CONN_ERROR;
+                            eResult = ConnectStatus.CS_BOOTLOADER_NO_PROMPT;
+                            Disconnect();
                         }
                         break;
 
@@ -1238,10 +1252,11 @@ namespace AGPSII
             }
             catch (TimeoutException)
             {
-                // On timeout the device is told to reboot and sp_ becomes null. After that,
-                // callers that check is_connected throw InvalidOperationException.
+                // On timeout the device is told to reboot, sp_ becomes null and the
+                // TimeoutException reaches the caller. After that, callers that check
+                // is_connected throw InvalidOperationException.
                 Disconnect();
-                return false;
+                throw;
             }
         }
 

@@ -19,6 +19,17 @@ public class IntelHexTests
         var bin = new MemoryStream();
         IntelHexConverter.HEXToBin(new MemoryStream(hex.ToArray()), bin, 0xFF00);
         Assert.Equal(data, bin.ToArray());
+
+        // Blocks out of order, a gap and records out of order, placed from the offset 0xFF00.
+        var records = new[] { IntelHexRecord.ExtendedLinearAddressRecord(1), IntelHexRecord.DataRecord(0x0010, new byte[] { 0xAA, 0xBB }),
+            IntelHexRecord.ExtendedLinearAddressRecord(0), IntelHexRecord.DataRecord(0xFF02, new byte[] { 0xCC, 0xDD }),
+            IntelHexRecord.DataRecord(0xFF00, new byte[] { 0x11, 0x22 }), IntelHexRecord.EndOfFileRecord() };
+        bin = new MemoryStream();
+        IntelHexConverter.HEXToBin(new MemoryStream(System.Text.Encoding.ASCII.GetBytes(string.Join("\r\n", records.Select(r => r.ToString())))), bin, 0xFF00);
+        var expected = Enumerable.Repeat((byte)0xFF, 0x112).ToArray();
+        new byte[] { 0x11, 0x22, 0xCC, 0xDD }.CopyTo(expected, 0);
+        new byte[] { 0xAA, 0xBB }.CopyTo(expected, 0x110);
+        Assert.Equal(expected, bin.ToArray());
     }
 
     [Fact]

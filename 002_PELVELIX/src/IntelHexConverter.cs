@@ -9,7 +9,7 @@ namespace PELVELIX
 	public class IntelHexConverter
 	{
 		/// <summary>
-		/// Reads records until an EOF record, and gaps between address blocks are padded with 0xFF.
+		/// Reads records until an EOF record, and gaps between records are padded with 0xFF.
 		/// Both streams are closed on return.
 		/// </summary>
 		public static void HEXToBin(Stream ifs, Stream ofs, long offset)
@@ -18,31 +18,22 @@ namespace PELVELIX
 			BinaryWriter writer = new BinaryWriter(ofs);
 
 			bool eof = false;
+			// curaddr is the address just past the data written so far; file position 0 holds
+			// the address offset.
 			long curaddr = offset;
+			long extaddr = 0;
 			while (!eof)
 			{
 				IntelHexRecord record = new IntelHexRecord(reader.ReadLine());
 				switch (record.Type)
 				{
 					case IntelHexRecord.RecordType.DATA:
-						// Data is written in record order, and each record's own address field is
-						// not used for placement.
-						writer.Write(record.Data);
-						curaddr += record.Data.Length;
-						break;
-					case IntelHexRecord.RecordType.ELA: // silently we assume extended linear addressing is used
-						
-						// The ELA payload is big-endian, so the two bytes are swapped. For bytes
-						// 00 01 the block starts at 0x0001 << 16 = 0x10000.
-						long extaddr = System.BitConverter.ToUInt16(record.Data, 0);
-						extaddr = (extaddr >> 8 & 0x00FF) | (extaddr << 8 & 0xFF00);
-						extaddr = extaddr << 16;
-
-						// curaddr starts at offset, so a nonzero offset shifts where padding stops
-						// relative to the file position.
-						if (extaddr >= curaddr) // fill space
+						// Each record is placed at its own address in the current block.
+						long addr = extaddr + record.Address;
+						if (addr >= curaddr) // fill space
 						{
-							while (curaddr != extaddr)
+							writer.Seek(0, SeekOrigin.End);
+							while (curaddr != addr)
 							{
 								writer.Write((byte)0xFF);
 								curaddr += 1;
@@ -51,8 +42,19 @@ namespace PELVELIX
 						else // seek backwards
 						{
 							// The cast to int limits backward seeks to addresses below 2 GB.
-							writer.Seek((int)extaddr, SeekOrigin.Begin);
+							writer.Seek((int)(addr - offset), SeekOrigin.Begin);
 						}
+						writer.Write(record.Data);
+						curaddr = Math.Max(curaddr, addr + record.Data.Length);
+						break;
+					case IntelHexRecord.RecordType.ELA: // silently we assume extended linear addressing is used
+						
+						// The ELA payload is big-endian, so the two bytes are swapped. For bytes
+						// 00 01 the block starts at 0x0001 << 16 = 0x10000. Its records are placed
+						// from there.
+						extaddr = System.BitConverter.ToUInt16(record.Data, 0);
+						extaddr = (extaddr >> 8 & 0x00FF) | (extaddr << 8 & 0xFF00);
+						extaddr = extaddr << 16;
 						break;
 					case IntelHexRecord.RecordType.EOF:
 						eof = true;
@@ -110,16 +112,16 @@ namespace PELVELIX
 		
 		public static void HEXToBin(string hexpath, string binpath, long offset)
 		{
-			FileStream ifs = new FileStream(hexpath, FileMode.Open);
-			FileStream ofs = new FileStream(binpath, FileMode.Create);
-			HEXToBin(ifs as Stream, ofs as Stream, offset);
+			using (FileStream ifs = new FileStream(hexpath, FileMode.Open))
+			using (FileStream ofs = new FileStream(binpath, FileMode.Create))
+				HEXToBin(ifs as Stream, ofs as Stream, offset);
 		}
 
 		public static void BinToHEX(string hexpath, string binpath, uint startaddr)
 		{
-			FileStream ofs = new FileStream(hexpath, FileMode.Create);
-			FileStream ifs = new FileStream(binpath, FileMode.Open);
-			BinToHEX(ifs as Stream, ofs as Stream, startaddr);
+			using (FileStream ofs = new FileStream(hexpath, FileMode.Create))
+			using (FileStream ifs = new FileStream(binpath, FileMode.Open))
+				BinToHEX(ifs as Stream, ofs as Stream, startaddr);
 		}
 		public static void HEXToBin(string hexpath, string binpath)
 		{

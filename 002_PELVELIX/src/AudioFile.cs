@@ -66,6 +66,7 @@ namespace PELVELIX
             _convertToRaw(path, tempfilepath);
             using (var fs = new FileStream(tempfilepath, FileMode.Open))
                 _read(fs);
+            File.Delete(tempfilepath);
         }
 
         /// <summary>
@@ -92,6 +93,7 @@ namespace PELVELIX
             var rawfile = Path.GetTempFileName();
             WriteRaw(rawfile);
             _convertToWav(rawfile, filename);
+            File.Delete(rawfile);
         }
 
         /// <summary>

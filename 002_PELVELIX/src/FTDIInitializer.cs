@@ -58,6 +58,7 @@ namespace PELVELIX
 			stat = dev.ReadFT232REEPROM(eepromInfo);
 			if (stat != FTDI.FT_STATUS.FT_OK)
 			{
+				dev.Close();
 				throw new Exception("Unable to read eeprom:" + stat.ToString() );
 			}
 			
@@ -70,6 +71,7 @@ namespace PELVELIX
 			stat = dev.WriteFT232REEPROM(eepromInfo);
 			if (stat != FTDI.FT_STATUS.FT_OK)
 			{
+				dev.Close();
 				throw new Exception("Unable to write eeprom:" + stat.ToString() );
 			}
 			
@@ -92,6 +94,7 @@ namespace PELVELIX
 			stat = dev.GetCOMPort(out comport);
 			if (stat != FTDI.FT_STATUS.FT_OK)
 			{
+				dev.Close();
 				throw new Exception("Unable to get COM port:" + stat.ToString() );
 			}
 			dev.Close();

@@ -85,6 +85,7 @@ namespace PELVELIX
                 IntelHexConverter.BinToHEX(s, hexf, 0x8000);
             }
             _writeHEXFile(tmpfile);            
+            File.Delete(tmpfile);
         }
 
         /// <summary>
@@ -98,6 +99,7 @@ namespace PELVELIX
                 IntelHexConverter.BinToHEX(s, hexf, 0x9000);
             }
             _writeHEXFile(tmpfile);
+            File.Delete(tmpfile);
         }
 
         public void WriteFirmware(String hexfile)

@@ -79,6 +79,13 @@ namespace PELVELIX
 			string outVar = string.Empty;
 			
 			_FTDIDevice.GetCOMPort( out outVar );
+			// When the requested port is not the Advisor's, the adapter on that port is opened.
+			for (int i = 0; outVar != port && i < list.Length; i++)
+			{
+				_FTDIDevice.OpenByLocation(list[i].LocId);
+				_FTDIDevice.GetCOMPort( out outVar );
+			}
+			if (outVar != port) _FTDIDevice.OpenByDescription("Advisor");
 			
 			_FTDIDevice.SetBaudRate(115200);
 			_FTDIDevice.SetFlowControl(0, 0, 0);
@@ -222,10 +229,11 @@ namespace PELVELIX
 		{
 			_writeLine(C_SHOWLOG);
 			// The log comes as one long line, so the read timeout is raised to 120 s while it
-			// arrives and then restored.
+			// arrives and then restored, also when the read fails.
 			_FTDIDevice.SetTimeouts(120000, 10000);
-			string rawLog = _readLine();
-			_FTDIDevice.SetTimeouts(10000, 10000);
+			string rawLog;
+			try { rawLog = _readLine(); }
+			finally { _FTDIDevice.SetTimeouts(10000, 10000); }
 			// Log entries are separated by '|'. Each entry holds a packed stamp followed by
 			// space-separated counters.
 			StringReader rawReader = new StringReader(rawLog.Replace('|', '\n'));
@@ -276,10 +284,12 @@ namespace PELVELIX
 			while (br.BaseStream.Position != br.BaseStream.Length)
 			{
 				// Sends 256-byte blocks, and each one must be acknowledged with OK. A shorter
-				// trailing block is not sent, though progress still reaches 100%.
+				// trailing block is padded with 0xFF to 256 bytes.
 				byte[] data = br.ReadBytes(256);
-				if (data.Length == 256)
-					_sendBlock(data);
+				int read = data.Length;
+				Array.Resize(ref data, 256);
+				for (; read < 256; read++) data[read] = 0xFF;
+				_sendBlock(data);
 				if (ProgressChanged != null ) {ProgressChanged( this, new ProgressChangedDetails("", (int)((br.BaseStream.Position * 100.0)/br.BaseStream.Length))); };
 			}
 		}

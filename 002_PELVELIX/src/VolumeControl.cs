@@ -64,6 +64,7 @@ namespace PELVELIX
             set
             {
                 _title = value;
+                Invalidate();
             }
         }
 
@@ -185,6 +186,7 @@ namespace PELVELIX
             // 39 is the lowest level that shows as a number rather than Off.
             _min = OffThreshold + 1;
             _title = "";
+            _fill_color = Color.FromArgb(100, 44, 144, 44);
 
             Invalidate();
         }
@@ -362,9 +364,10 @@ namespace PELVELIX
 
                 if (Enabled)
                 {
-                    using (Brush fill_brush = new SolidBrush(Color.FromArgb(100, 44, 144, 44)))
+                    using (Brush fill_brush = new SolidBrush(_fill_color))
                     {
-                        // Translucent band (alpha 100) between max and min across the full width.
+                        // Band in FillColor (by default translucent green, alpha 100) between max
+                        // and min across the full width.
                         // A larger level has a smaller y, so MaxY is the top edge.
                         Rectangle level_rect = new Rectangle();
                         level_rect.X = 0;
@@ -441,7 +444,7 @@ namespace PELVELIX
             }
 
 
-            using (Font font = new Font("Lucidia Console", 8))
+            using (Font font = new Font("Lucida Console", 8))
             {
                 using (Brush label_brush = new SolidBrush(Color.Black))
                 {

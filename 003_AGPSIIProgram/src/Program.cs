@@ -50,9 +50,9 @@ namespace AGPSIIProgram
             };
 
             Process proc = Process.Start(programming);
-            // Stdout is read to the end before WaitForExit, so a full pipe cannot block the child.
-            // Stderr is read only after exit, so a tool that writes a lot to stderr could stall
-            // before exiting.
+            var std_err_read = proc.StandardError.ReadToEndAsync();
+            // Stderr is read alongside and stdout to the end before WaitForExit, so a full pipe
+            // cannot block the child.
             String stdout = proc.StandardOutput.ReadToEnd();
             Console.WriteLine(stdout);
             output += stdout;
@@ -65,7 +65,7 @@ namespace AGPSIIProgram
             // ever seen by the caller, and stdout has already been appended to output either way.
             if (proc.ExitCode != 0)
             {
-                string std_err = proc.StandardError.ReadToEnd();
+                string std_err = std_err_read.Result;
                 throw new InvalidOperationException("ST-LINK returned with status code: " + proc.ExitCode + "\n\n" + std_err);
             }
             return rc;
@@ -103,6 +103,7 @@ namespace AGPSIIProgram
             };
 
             Process proc = Process.Start(programming);
+            var std_err_read = proc.StandardError.ReadToEndAsync();
             String stdout = proc.StandardOutput.ReadToEnd();
             Console.WriteLine(stdout);
             output += stdout;
@@ -113,7 +114,7 @@ namespace AGPSIIProgram
 
             if (proc.ExitCode != 0)
             {
-                string std_err = proc.StandardError.ReadToEnd();
+                string std_err = std_err_read.Result;
                 throw new InvalidOperationException("ST-LINK returned with status code: " + proc.ExitCode + "\n\n" + std_err);
             }
             return rc;
@@ -137,6 +138,7 @@ namespace AGPSIIProgram
             };
 
             Process proc = Process.Start(programming);
+            var std_err_read = proc.StandardError.ReadToEndAsync();
             String stdout = proc.StandardOutput.ReadToEnd();
             Console.WriteLine(stdout);
             output += stdout;
@@ -148,7 +150,7 @@ namespace AGPSIIProgram
             // Stderr is read here but not returned or appended to output.
             if (proc.ExitCode != 0)
             {
-                string std_err = proc.StandardError.ReadToEnd();
+                string std_err = std_err_read.Result;
             }
             return rc;
         }
@@ -167,6 +169,7 @@ namespace AGPSIIProgram
             };
 
             Process proc = Process.Start(programming);
+            var std_err_read = proc.StandardError.ReadToEndAsync();
             String stdout = proc.StandardOutput.ReadToEnd();
             Console.WriteLine(stdout);
             output += stdout;
@@ -177,7 +180,7 @@ namespace AGPSIIProgram
 
             if (proc.ExitCode != 0)
             {
-                string std_err = proc.StandardError.ReadToEnd();
+                string std_err = std_err_read.Result;
             }
             return rc;
         }
@@ -194,6 +197,7 @@ namespace AGPSIIProgram
             };
 
             Process proc = Process.Start(programming);
+            var std_err_read = proc.StandardError.ReadToEndAsync();
             String stdout = proc.StandardOutput.ReadToEnd();
             Console.WriteLine(stdout);
             output += stdout;
@@ -204,7 +208,7 @@ namespace AGPSIIProgram
 
             if (proc.ExitCode != 0)
             {
-                string std_err = proc.StandardError.ReadToEnd();
+                string std_err = std_err_read.Result;
                 throw new InvalidOperationException("ST-LINK returned with status code: " + proc.ExitCode + "\n\n" + std_err);
             }
             return rc;
@@ -224,6 +228,7 @@ namespace AGPSIIProgram
             };
 
             Process proc = Process.Start(programming);
+            var std_err_read = proc.StandardError.ReadToEndAsync();
             String stdout = proc.StandardOutput.ReadToEnd();
             Console.WriteLine(stdout);
             output += stdout;
@@ -234,7 +239,7 @@ namespace AGPSIIProgram
 
             if (proc.ExitCode != 0)
             {
-                string std_err = proc.StandardError.ReadToEnd();
+                string std_err = std_err_read.Result;
                 throw new InvalidOperationException("MSP-Flasher returned with status code: " + proc.ExitCode + "\n\n" + std_err);
             }
             return rc;
@@ -254,6 +259,7 @@ namespace AGPSIIProgram
             };
 
             Process proc = Process.Start(programming);
+            var std_err_read = proc.StandardError.ReadToEndAsync();
             String stdout = proc.StandardOutput.ReadToEnd();
             Console.WriteLine(stdout);
             output += stdout;
@@ -264,7 +270,7 @@ namespace AGPSIIProgram
 
             if (proc.ExitCode != 0)
             {
-                string std_err = proc.StandardError.ReadToEnd();
+                string std_err = std_err_read.Result;
             }
             return rc;
         }
@@ -283,6 +289,7 @@ namespace AGPSIIProgram
             };
 
             Process proc = Process.Start(programming);
+            var std_err_read = proc.StandardError.ReadToEndAsync();
             String stdout = proc.StandardOutput.ReadToEnd();
             Console.WriteLine(stdout);
             output += stdout;
@@ -297,7 +304,7 @@ namespace AGPSIIProgram
 
             if (proc.ExitCode != 0)
             {
-                string std_err = proc.StandardError.ReadToEnd();
+                string std_err = std_err_read.Result;
             }
             return rc;
         }
@@ -314,6 +321,7 @@ namespace AGPSIIProgram
             };
 
             Process proc = Process.Start(programming);
+            var std_err_read = proc.StandardError.ReadToEndAsync();
             String stdout = proc.StandardOutput.ReadToEnd();
             Console.WriteLine(stdout);
             output += stdout;
@@ -324,7 +332,7 @@ namespace AGPSIIProgram
 
             if (proc.ExitCode != 0)
             {
-                string std_err = proc.StandardError.ReadToEnd();
+                string std_err = std_err_read.Result;
                 throw new InvalidOperationException("MSP-Flasher returned with status code: " + proc.ExitCode + "\n\n" + std_err);
             }
             return rc;
@@ -346,6 +354,7 @@ namespace AGPSIIProgram
             };
 
             Process proc = Process.Start(programming);
+            var std_err_read = proc.StandardError.ReadToEndAsync();
             String stdout = proc.StandardOutput.ReadToEnd();
             Console.WriteLine(stdout);
             output += stdout;
@@ -356,7 +365,7 @@ namespace AGPSIIProgram
 
             if (proc.ExitCode != 0)
             {
-                string std_err = proc.StandardError.ReadToEnd();
+                string std_err = std_err_read.Result;
                 throw new InvalidOperationException("FTDI returned with status code: " + proc.ExitCode + "\n\n" + std_err);
             }
             return rc;
@@ -374,6 +383,7 @@ namespace AGPSIIProgram
             };
 
             Process proc = Process.Start(programming);
+            var std_err_read = proc.StandardError.ReadToEndAsync();
             String stdout = proc.StandardOutput.ReadToEnd();
             Console.WriteLine(stdout);
             output += stdout;
@@ -384,7 +394,7 @@ namespace AGPSIIProgram
 
             if (proc.ExitCode != 0)
             {
-                string std_err = proc.StandardError.ReadToEnd();
+                string std_err = std_err_read.Result;
                 throw new InvalidOperationException("FTDI returned with status code: " + proc.ExitCode + "\n\n" + std_err);
             }
             return rc;
@@ -404,6 +414,7 @@ namespace AGPSIIProgram
             };
 
             Process proc = Process.Start(programming);
+            var std_err_read = proc.StandardError.ReadToEndAsync();
             String stdout = proc.StandardOutput.ReadToEnd();
             Console.WriteLine(stdout);
             output += stdout;
@@ -414,7 +425,7 @@ namespace AGPSIIProgram
 
             if (proc.ExitCode != 0)
             {
-                string std_err = proc.StandardError.ReadToEnd();
+                string std_err = std_err_read.Result;
             }
             return rc;
         }
@@ -433,6 +444,7 @@ namespace AGPSIIProgram
             };
 
             Process proc = Process.Start(programming);
+            var std_err_read = proc.StandardError.ReadToEndAsync();
             String stdout = proc.StandardOutput.ReadToEnd();
             Console.WriteLine(stdout);
             output += stdout;
@@ -452,7 +464,7 @@ namespace AGPSIIProgram
 
             if (proc.ExitCode != 0)
             {
-                string std_err = proc.StandardError.ReadToEnd();
+                string std_err = std_err_read.Result;
             }
             return rc;
         }
@@ -473,6 +485,7 @@ namespace AGPSIIProgram
             };
 
             Process proc = Process.Start(programming);
+            var std_err_read = proc.StandardError.ReadToEndAsync();
             String stdout = proc.StandardOutput.ReadToEnd();
             Console.WriteLine(stdout);
             output += stdout;
@@ -483,7 +496,7 @@ namespace AGPSIIProgram
 
             if (proc.ExitCode != 0)
             {
-                string std_err = proc.StandardError.ReadToEnd();
+                string std_err = std_err_read.Result;
             }
             return rc;
         }

@@ -31,7 +31,7 @@ namespace PELVELIX
         public event PELVELIXFlashMagicProgressChangedEvent ProgressChanged;
 
         private FlashMagic _fm = new FlashMagic();
-        private bool _isConneted = false;
+        private bool _isConnected = false;
 
         /// <summary>
         /// Connects immediately; with "Auto" the port is looked up first, and the constructor
@@ -43,7 +43,7 @@ namespace PELVELIX
             // Timeouts are set before Connect so the connection itself uses them.
             _fm.SetTimeouts(5000000, 5000000);
             _fm.Connect(_getCOMOptions(comportname));
-            _isConneted = true;
+            _isConnected = true;
         }
 
         /// <summary>
@@ -117,10 +117,10 @@ namespace PELVELIX
 
         public void Dispose()
         {
-            if (_isConneted)
+            if (_isConnected)
             {
                 _fm.Disconnect();
-                _isConneted = false;
+                _isConnected = false;
             }
         }
 

@@ -50,11 +50,11 @@ namespace PELVELIX
 			/* Open the connection on correct node*/
 			
 			tdev.OpenByDescription("Advisor");
-			string outVar = string.Empty;
+			string comport = string.Empty;
 			
-			tdev.GetCOMPort( out outVar );
+			tdev.GetCOMPort( out comport );
 			tdev.Close();
-			return outVar;
+			return comport;
 		}
 		public void Open(bool reset = true)
 		{
@@ -76,16 +76,16 @@ namespace PELVELIX
 			/* Open the connection on correct node*/
 			
 			_FTDIDevice.OpenByDescription("Advisor");
-			string outVar = string.Empty;
+			string comport = string.Empty;
 			
-			_FTDIDevice.GetCOMPort( out outVar );
+			_FTDIDevice.GetCOMPort( out comport );
 			// When the requested port is not the Advisor's, the adapter on that port is opened.
-			for (int i = 0; outVar != port && i < list.Length; i++)
+			for (int i = 0; comport != port && i < list.Length; i++)
 			{
 				_FTDIDevice.OpenByLocation(list[i].LocId);
-				_FTDIDevice.GetCOMPort( out outVar );
+				_FTDIDevice.GetCOMPort( out comport );
 			}
-			if (outVar != port) _FTDIDevice.OpenByDescription("Advisor");
+			if (comport != port) _FTDIDevice.OpenByDescription("Advisor");
 			
 			_FTDIDevice.SetBaudRate(115200);
 			_FTDIDevice.SetFlowControl(0, 0, 0);
@@ -103,7 +103,7 @@ namespace PELVELIX
 				_FTDIDevice.Close();
 			}
 		}
-		#region Directivies
+		#region Directives
 		public string GetTime()
 		{
 			_writeLine("get\ntime");
@@ -123,9 +123,9 @@ namespace PELVELIX
 		public int GetSetting(string name)
 		{
 			_writeLine(String.Format ("get\n{0}", name));
-			int outVar;
-			if (!Int32.TryParse(_readLine(), out outVar)) throw new IOException("Invalid value.");
-			return outVar;
+			int value;
+			if (!Int32.TryParse(_readLine(), out value)) throw new IOException("Invalid value.");
+			return value;
 		}
 		public void SendSetting(string name, int value)
 		{
@@ -301,9 +301,9 @@ namespace PELVELIX
 		{
 			// The device replies with a block count, and then 256 raw bytes per block follow.
 			_writeLine("rconfig");
-			int outVar;
-			if (!Int32.TryParse(_readLine(), out outVar)) throw new IOException("Invalid value.");
-			return outVar;
+			int blockcount;
+			if (!Int32.TryParse(_readLine(), out blockcount)) throw new IOException("Invalid value.");
+			return blockcount;
 		}
 		public byte[] ReadData(Memory source)
 		{
@@ -320,8 +320,8 @@ namespace PELVELIX
 					throw new InvalidOperationException("Bad destination for write.");
 			}
 			byte[] inblock = new byte[256];
-			MemoryStream foo = new MemoryStream();
-			BinaryWriter bw = new BinaryWriter(foo);
+			MemoryStream received = new MemoryStream();
+			BinaryWriter bw = new BinaryWriter(received);
 			for (; blockstoread > 0; blockstoread--)
 			{
 				
@@ -331,8 +331,8 @@ namespace PELVELIX
 				if (read < 256) throw new IOException("Expected more data from PELVELIX.");
 					bw.Write(inblock, 0, (int)read);
 			}
-			foo.Seek(0, System.IO.SeekOrigin.Begin);
-			return new BinaryReader(foo).ReadBytes((int)foo.Length);
+			received.Seek(0, System.IO.SeekOrigin.Begin);
+			return new BinaryReader(received).ReadBytes((int)received.Length);
 		}
 		
 		private void _sendBlock(byte[] data)

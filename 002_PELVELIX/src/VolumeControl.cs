@@ -284,20 +284,20 @@ namespace PELVELIX
             // Limit handles are 10 px tall bars centred on their level, spanning the right column
             // inset 10 px from its left edge.
             MinBounds = new Rectangle(
-                new Point(ClientRectangle.Right - GraphMargin - EdgeMargin + BoundMargin * 2, YLogicaltoPhystical(_min) - BoundMargin),
+                new Point(ClientRectangle.Right - GraphMargin - EdgeMargin + BoundMargin * 2, YLogicaltoPhysical(_min) - BoundMargin),
                 new Size(EdgeMargin - BoundMargin * 2, BoundMargin * 2));
 
             MaxBounds = new Rectangle(
-                new Point(ClientRectangle.Right - GraphMargin - EdgeMargin + BoundMargin * 2, YLogicaltoPhystical(_max) - BoundMargin),
+                new Point(ClientRectangle.Right - GraphMargin - EdgeMargin + BoundMargin * 2, YLogicaltoPhysical(_max) - BoundMargin),
                 new Size(EdgeMargin - BoundMargin * 2, BoundMargin * 2));
 
             // Curve handles are 10 x 10 squares centred on the point.
             ABounds = new Rectangle(
-                new Point(ClientRectangle.Left + GraphMargin + EdgeMargin - BoundMargin, YLogicaltoPhystical(_A) - BoundMargin),
+                new Point(ClientRectangle.Left + GraphMargin + EdgeMargin - BoundMargin, YLogicaltoPhysical(_A) - BoundMargin),
                 new Size(BoundMargin * 2, BoundMargin * 2));
 
             BBounds = new Rectangle(
-                new Point(ClientRectangle.Right - GraphMargin - EdgeMargin - BoundMargin, YLogicaltoPhystical(_B) - BoundMargin),
+                new Point(ClientRectangle.Right - GraphMargin - EdgeMargin - BoundMargin, YLogicaltoPhysical(_B) - BoundMargin),
                 new Size(BoundMargin * 2, BoundMargin * 2));
         }
 
@@ -305,8 +305,8 @@ namespace PELVELIX
         {
             base.OnPaint(e);
 
-            int MinY = YLogicaltoPhystical(_min);
-            int MaxY = YLogicaltoPhystical(_max);
+            int MinY = YLogicaltoPhysical(_min);
+            int MaxY = YLogicaltoPhysical(_max);
 
             e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
 
@@ -357,8 +357,8 @@ namespace PELVELIX
                     e.Graphics.DrawLine(grey_pen, ScreenTop, ScreenBot);
 
                     // Horizontal line at the Off threshold.
-                    ScreenTop = new Point(ClientRectangle.Left + GraphMargin, YLogicaltoPhystical(OffThreshold));
-                    ScreenBot = new Point(ClientRectangle.Right - GraphMargin, YLogicaltoPhystical(OffThreshold));
+                    ScreenTop = new Point(ClientRectangle.Left + GraphMargin, YLogicaltoPhysical(OffThreshold));
+                    ScreenBot = new Point(ClientRectangle.Right - GraphMargin, YLogicaltoPhysical(OffThreshold));
                     e.Graphics.DrawLine(grey_pen, ScreenTop, ScreenBot);
                 }
 
@@ -391,8 +391,8 @@ namespace PELVELIX
 
                     // The response curve runs from B on the right inner line to A on the left
                     // inner line.
-                    ScreenTop = new Point(ClientRectangle.Right - GraphMargin - EdgeMargin, YLogicaltoPhystical(_B));
-                    ScreenBot = new Point(ClientRectangle.Left + GraphMargin + EdgeMargin, YLogicaltoPhystical(_A));
+                    ScreenTop = new Point(ClientRectangle.Right - GraphMargin - EdgeMargin, YLogicaltoPhysical(_B));
+                    ScreenBot = new Point(ClientRectangle.Left + GraphMargin + EdgeMargin, YLogicaltoPhysical(_A));
                     e.Graphics.DrawLine(Black_pen, ScreenTop, ScreenBot);
 
                     e.Graphics.DrawEllipse(Black_pen, ABounds);
@@ -400,23 +400,23 @@ namespace PELVELIX
                 }
 
                 // Draw "hover" indicator
-                using (Pen red_pen = new Pen(Color.Black, 2.0f))
+                using (Pen hover_pen = new Pen(Color.Black, 2.0f))
                 {
                     // Outlines the handle under the pointer; hover is cleared while a drag is
                     // active.
                     switch (_hoverover)
                     {
                         case Segment.A:
-                            e.Graphics.DrawRectangle(red_pen, ABounds);
+                            e.Graphics.DrawRectangle(hover_pen, ABounds);
                             break;
                         case Segment.B:
-                            e.Graphics.DrawRectangle(red_pen, BBounds);
+                            e.Graphics.DrawRectangle(hover_pen, BBounds);
                             break;
                         case Segment.Max:
-                            e.Graphics.DrawRectangle(red_pen, MaxBounds);
+                            e.Graphics.DrawRectangle(hover_pen, MaxBounds);
                             break;
                         case Segment.Min:
-                            e.Graphics.DrawRectangle(red_pen, MinBounds);
+                            e.Graphics.DrawRectangle(hover_pen, MinBounds);
                             break;
                     }
 
@@ -451,12 +451,12 @@ namespace PELVELIX
                     //Label indicators
                     if (Enabled)
                     {
-                        e.Graphics.DrawString(_getLabel(_A), font, label_brush, GraphMargin, YLogicaltoPhystical(_A) - BoundMargin, new StringFormat());
-                        e.Graphics.DrawString(_getLabel(_B), font, label_brush, ClientRectangle.Right - GraphMargin - EdgeMargin + BoundMargin, YLogicaltoPhystical(_B) - BoundMargin, new StringFormat());
-                        e.Graphics.DrawString(_getLabel(_min), font, label_brush, ClientRectangle.Right - GraphMargin, YLogicaltoPhystical(_min) - BoundMargin, new StringFormat());
-                        e.Graphics.DrawString("min", font, label_brush, ClientRectangle.Right - GraphMargin - EdgeMargin - 25, YLogicaltoPhystical(_min) - BoundMargin, new StringFormat());
-                        e.Graphics.DrawString(_getLabel(_max), font, label_brush, ClientRectangle.Right - GraphMargin, YLogicaltoPhystical(_max) - BoundMargin, new StringFormat());
-                        e.Graphics.DrawString("max", font, label_brush, ClientRectangle.Right - GraphMargin - EdgeMargin - 25, YLogicaltoPhystical(_max) - BoundMargin, new StringFormat());
+                        e.Graphics.DrawString(_getLabel(_A), font, label_brush, GraphMargin, YLogicaltoPhysical(_A) - BoundMargin, new StringFormat());
+                        e.Graphics.DrawString(_getLabel(_B), font, label_brush, ClientRectangle.Right - GraphMargin - EdgeMargin + BoundMargin, YLogicaltoPhysical(_B) - BoundMargin, new StringFormat());
+                        e.Graphics.DrawString(_getLabel(_min), font, label_brush, ClientRectangle.Right - GraphMargin, YLogicaltoPhysical(_min) - BoundMargin, new StringFormat());
+                        e.Graphics.DrawString("min", font, label_brush, ClientRectangle.Right - GraphMargin - EdgeMargin - 25, YLogicaltoPhysical(_min) - BoundMargin, new StringFormat());
+                        e.Graphics.DrawString(_getLabel(_max), font, label_brush, ClientRectangle.Right - GraphMargin, YLogicaltoPhysical(_max) - BoundMargin, new StringFormat());
+                        e.Graphics.DrawString("max", font, label_brush, ClientRectangle.Right - GraphMargin - EdgeMargin - 25, YLogicaltoPhysical(_max) - BoundMargin, new StringFormat());
                     }
 
                     //Draw the Title.
@@ -493,7 +493,7 @@ namespace PELVELIX
             return res;
         }
 
-        private int YLogicaltoPhystical(int logical)
+        private int YLogicaltoPhysical(int logical)
         {
             // Linear map computed in double, then truncated. With Top 0 and Height 200, level 35
             // maps to y=180, 70 to y=100, and 105 to y=20.
@@ -502,7 +502,7 @@ namespace PELVELIX
 
         private int YPhysicaltoLogical(int physical)
         {
-            // Inverse of YLogicaltoPhystical, but done in integer arithmetic, so results truncate.
+            // Inverse of YLogicaltoPhysical, but done in integer arithmetic, so results truncate.
             // With Height 200, y=100 gives 70 and y=101 gives 69. Points above or below the plot
             // give values outside 35..105, which the drag code clamps.
             return (int)(double)((GraphMax - GraphMin) * (ClientRectangle.Bottom - physical - GraphMargin) / (ClientRectangle.Height - 2 * GraphMargin) + GraphMin);

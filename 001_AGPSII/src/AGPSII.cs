@@ -318,7 +318,6 @@ namespace AGPSII
         public bool Connect_to_FTDI(string com_port_name, int baud_rate = 19200, string password = "")
         {
             bool bResult = false;
-            int baud_old = baud_rate;
 
             try
             {
@@ -329,7 +328,7 @@ namespace AGPSII
                 throw new ArgumentException(e.Message);
             }
 
-            sp_ = new SerialPort(com_port_name, baud_old, Parity.None, 8, StopBits.One);
+            sp_ = new SerialPort(com_port_name, baud_rate, Parity.None, 8, StopBits.One);
             sp_.ReadTimeout = 2000;
             sp_.Handshake = Handshake.XOnXOff;
             sp_.NewLine = "\n";
@@ -1304,7 +1303,7 @@ namespace AGPSII
 
                 d.GetDeviceList(ftdiDeviceList);
 
-                FTDI.FT_STATUS s = d.OpenByDescription("AGPSII");
+                d.OpenByDescription("AGPSII");
 
                 string port = string.Empty;
 

@@ -83,7 +83,7 @@ namespace PELVELIX
         public static int GetLengthFromHeader(byte[] header)
         {
             int length = 0;
-            for (int i = 0, s = 7; i < s; i++)
+            for (int i = 0; i < 7; i++)
             {
                 var start = BitConverter.ToInt32(header, 8 * i);
                 var len = BitConverter.ToInt32(header, 8 * i + 4);
@@ -145,7 +145,7 @@ namespace PELVELIX
             var bw = new BinaryWriter(stream);
             // Always adds padding; a stream already on a 256 boundary gets a full extra 256-byte
             // block.
-            var length = 256 - (bw.BaseStream.Length % FS_BLOCK_SIZE);
+            var length = FS_BLOCK_SIZE - (bw.BaseStream.Length % FS_BLOCK_SIZE);
             bw.Write(new byte[length].SetAllValues(FS_PAD_BYTE));
         }
 

@@ -114,14 +114,14 @@ namespace PELVELIX
 		{
 			using (FileStream ifs = new FileStream(hexpath, FileMode.Open))
 			using (FileStream ofs = new FileStream(binpath, FileMode.Create))
-				HEXToBin(ifs as Stream, ofs as Stream, offset);
+				HEXToBin(ifs, ofs, offset);
 		}
 
 		public static void BinToHEX(string hexpath, string binpath, uint startaddr)
 		{
 			using (FileStream ofs = new FileStream(hexpath, FileMode.Create))
 			using (FileStream ifs = new FileStream(binpath, FileMode.Open))
-				BinToHEX(ifs as Stream, ofs as Stream, startaddr);
+				BinToHEX(ifs, ofs, startaddr);
 		}
 		public static void HEXToBin(string hexpath, string binpath)
 		{

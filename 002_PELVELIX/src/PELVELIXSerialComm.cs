@@ -92,7 +92,7 @@ namespace PELVELIX
 			// 10 s read and write timeouts. A read that returns nothing is treated by _readLine as
 			// a timeout.
 			_FTDIDevice.SetTimeouts(10000, 10000);
-			_FTDIDevice.SetDataCharacteristics((byte)(8), (byte)0, (byte)0 );
+			_FTDIDevice.SetDataCharacteristics(8, 0, 0);
 			
 			if (reset) ResetDevice();
 		}

@@ -505,7 +505,7 @@ namespace PELVELIX
             // Inverse of YLogicaltoPhysical, but done in integer arithmetic, so results truncate.
             // With Height 200, y=100 gives 70 and y=101 gives 69. Points above or below the plot
             // give values outside 35..105, which the drag code clamps.
-            return (int)(double)((GraphMax - GraphMin) * (ClientRectangle.Bottom - physical - GraphMargin) / (ClientRectangle.Height - 2 * GraphMargin) + GraphMin);
+            return (GraphMax - GraphMin) * (ClientRectangle.Bottom - physical - GraphMargin) / (ClientRectangle.Height - 2 * GraphMargin) + GraphMin;
         }
 
         protected override void Dispose(bool disposing)

@@ -109,8 +109,8 @@ namespace AGPSII
             // timeout.
             var waited = new Stopwatch();
 
-            bool bComplete = true;
-            while (bComplete)
+            bool bRunning = true;
+            while (bRunning)
             {
                 switch (eConnectionState)
                 {
@@ -273,7 +273,7 @@ namespace AGPSII
                             pre_oas = true;
                         }
 
-                        bComplete = false;
+                        bRunning = false;
                         // The version is taken from the first 'V' and split on dots. Example:
                         // "V2.10.5.RC3" gives Major 2, Minor 10, Build 5, RC 3. With three parts
                         // RCVer keeps its earlier value, and any other count leaves all four
@@ -296,7 +296,7 @@ namespace AGPSII
                         break;
 
                     case ConnectFSM.CONN_ERROR:
-                        bComplete = false;
+                        bRunning = false;
                         break;
 
                     default:
@@ -990,24 +990,24 @@ namespace AGPSII
             var m2 = new MemoryStream();
             var sr = new StreamReader(m2);
 
-            var s1 = "test.txt";
-            var s2 = "This is a memory test.";
+            var test_file = "test.txt";
+            var test_text = "This is a memory test.";
 
             // The text is ASCII, so the UTF-8 bytes sent equal the characters compared after
             // reading back.
-            sw.Write(s2);
+            sw.Write(test_text);
             sw.Flush();
             m.Position = 0;
-            PutFile(s1, m);
+            PutFile(test_file, m);
 
             Thread.Sleep(50);
 
-            GetFile(s1, m2);
+            GetFile(test_file, m2);
             // test.txt is removed from the device whatever the comparison shows.
-            DeleteFile(s1);
+            DeleteFile(test_file);
             m2.Position = 0;
 
-            if(sr.ReadToEnd().Equals(s2))
+            if(sr.ReadToEnd().Equals(test_text))
             {
                 bResult = true;
             }
